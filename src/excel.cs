@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using Excel = Microsoft.Office.Interop.Excel;
+using System.Windows.Forms;
+using System.Threading;
+
+namespace Monitor
+{
+    public partial class excel
+    {
+        Excel.Application xlApp;
+        Excel.Workbook xlWorkbook;
+        Excel.Sheets xlSheets;
+        Excel.Worksheet excelWorksheet;
+        Excel.Range workSheet_range;
+
+        private List<ModuleValue>[] LD;
+        private string sFileName;
+
+        ProgressBar pb;
+        Button btn;
+
+        //цель в 2 поток выполнения и отображении прогрессбара
+        public excel(List<ModuleValue>[] ld, string FileName,ProgressBar PB, Button BTN)
+        {
+            pb = PB;
+            btn = BTN;
+
+            LD = ld;
+            sFileName = FileName;
+            // Writing runs on its own thread so the UI stays responsive; controls may only be
+            // touched through UpdatePB.
+            Thread t = new Thread(new ThreadStart(WriteinExlFile));
+            t.Start();//start thread
+        }
+        /// <summary>
+        /// Runs on the finalizer thread at an unpredictable time; errors are swallowed because the
+        /// workbook may never have been opened.
+        /// </summary>
+        ~excel()
+        {//close excel when finish
+            try
+            {
+                xlWorkbook.Close(System.Type.Missing,
+                System.Type.Missing,
+                System.Type.Missing);
+                xlApp.Quit();
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+        private delegate void SetText(object Obj, int iValue);
+        /// <summary>
+        /// Marshals to the UI thread through Invoke. Code 101 hides the bar and disables the
+        /// button, 102 shows and enables them. Any other code goes to the bar as Value, so it must
+        /// lie in its Minimum..Maximum; the button ignores it.
+        /// </summary>
+        private void UpdatePB(object Obj, int iValue)
+        {
+            if (Obj == pb)
+            {
+                if (pb.InvokeRequired)
+                {
+                    SetText d = new SetText(UpdatePB);
+                    pb.Invoke(d, new object[] { Obj, iValue });
+                }
+                else
+                {
+                    if (iValue == 101)
+                    {
+                        ((ProgressBar)Obj).Visible = false;
+                        ((ProgressBar)Obj).Invalidate();
+                    }
+                    if (iValue == 102) ((ProgressBar)Obj).Visible = true;
+                    if ((iValue != 101) && (iValue != 102) ) ((ProgressBar)Obj).Value = iValue;
+                }
+            }
+            if (Obj == btn)
+            {
+                if (btn.InvokeRequired)
+                {
+                    SetText d = new SetText(UpdatePB);
+                    btn.Invoke(d, new object[] { Obj, iValue });
+                }
+                else
+                {
+                    if (iValue == 101) ((Button)Obj).Enabled = false;
+                    if (iValue == 102) ((Button)Obj).Enabled = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Zero-based column index plus row to a cell reference: (0,1) gives "A1", (27,5) gives
+        /// "AB5", (26,0) gives "AA". Covers indexes 0..701 (A..ZZ); above that the first letter
+        /// runs past 'Z'.
+        /// </summary>
+        private string chEXL(int iCh1, int i1)
+        {//function for header of file
+            //i1 - row number
+            //0 чтобы написать просто буквы
+            string result = "";
+            char ch = 'A';
+            char chchar;
+            char chchar1;
+            int i = iCh1;
+            int count = -1;
+
+            while (iCh1 > 25)
+            {
+                iCh1 = iCh1 - 26;
+                count++;
+            }
+
+            chchar = (char)((byte)ch + iCh1);
+            chchar1 = (char)((byte)ch + count);
+
+            if (i < 26)
+            {
+                result = string.Format("{0}{1}", chchar, i1);
+            }
+            else
+            {
+                result = string.Format("{0}{1}{2}", chchar1, chchar, i1);
+            }
+            if (i1  == 0)
+            {
+                if (i < 26)
+                {
+                    result = string.Format("{0}", chchar);
+                }
+                else
+                {
+                    result = string.Format("{0}{1}", chchar1, chchar);
+                }
+            }
+            return result;
+        }
+    }
+}
