@@ -294,10 +294,12 @@ namespace Monitor
 									else if (dk.bMaxVals == false) {
 								    	// This branch copies the values of the previous entry
 								    	// under the new key, so it needs an entry with bMaxVals
-								    	// set to have filled m_v earlier in the same pass.
+								    	// set to have filled m_v earlier in the same pass. The
+								    	// arrays are copied too: the peak diagram raises its own
+								    	// in place.
 								    	ModuleValue[] m_v2 = new ModuleValue[m_v.Length];
 										for(var d = 0; d < m_v.Length;d++) 
-											m_v2[d] = new ModuleValue(dk,m_v[d].iMNum, m_v[d].value, m_v[d].status);
+											m_v2[d] = new ModuleValue(dk,m_v[d].iMNum, m_v[d].value == null ? null : (int[])m_v[d].value.Clone(), m_v[d].status);
 										m_v = m_v2;
 									}
 									else {

@@ -51,6 +51,56 @@ namespace Monitor
 
             }
         }
+        /// <summary>
+        /// Writes a header row, then a row per module of each list in LD, each list in its own
+        /// block of columns beside the one before, and saves the workbook under sFileName.
+        /// </summary>
+        private void WriteinExlFile()
+        {
+            UpdatePB(btn, 101);
+            UpdatePB(pb, 102);
+            try
+            {
+                xlApp = new Excel.Application();
+                xlWorkbook = xlApp.Workbooks.Add(System.Type.Missing);
+                xlSheets = xlWorkbook.Worksheets;
+                excelWorksheet = (Excel.Worksheet)xlSheets[1];
+                string[] header = { "Module", "IP", "VAL1", "VAL2", "VAL3", "SUM", "STATUS" };
+                int iRows = 0, iWritten = 0;
+                foreach (var l in LD)
+                    iRows += l.Count;
+                for (int d = 0; d < LD.Length; d++)
+                {
+                    int iCol = d * header.Length;
+                    vWriteRow(iCol, 1, header);
+                    for (int r = 0; r < LD[d].Count; r++)
+                    {
+                        ModuleValue mv = LD[d][r];
+                        object[] row = { mv.iMNum, mv.DK.sList[mv.iMNum - 1], null, null, null, mv.iSum, mv.status };
+                        if (mv.value != null)//VAL1..VAL3 stay empty for a module that did not answer
+                            for (int k = 0; k < 3; k++)
+                                row[2 + k] = mv.value[k];
+                        vWriteRow(iCol, r + 2, row);
+                        UpdatePB(pb, 100 * ++iWritten / iRows);
+                    }
+                }
+                xlWorkbook.SaveAs(sFileName);
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine("excel: " + e.Message);
+            }
+            UpdatePB(pb, 101);
+            UpdatePB(btn, 102);
+        }
+        private void vWriteRow(int iCol, int iRow, object[] Values)
+        {
+            for (int c = 0; c < Values.Length; c++)
+            {
+                workSheet_range = excelWorksheet.get_Range(chEXL(iCol + c, iRow), chEXL(iCol + c, iRow));
+                workSheet_range.Value2 = Values[c];
+            }
+        }
         private delegate void SetText(object Obj, int iValue);
         /// <summary>
         /// Marshals to the UI thread through Invoke. Code 101 hides the bar and disables the
