@@ -21,11 +21,13 @@ namespace Monitor
         public System.Windows.Forms.BindingSource bsDiagrams;
         public System.Windows.Forms.BindingSource bsOrdinates;
         System.Windows.Forms.ToolTip tt_hint;
+        System.Windows.Forms.Button btnSettings;
 
         public Communication comm;
         public CoordSys cs;
         public Abscissa ab;
         public Ordinate ob;//base ordinate
+        Settings settings;
         string sHint;//text the hint shows now, null when hidden
         #endregion
 
@@ -54,6 +56,7 @@ namespace Monitor
             this.bsDiagrams = new System.Windows.Forms.BindingSource(this.components);
             this.bsOrdinates = new System.Windows.Forms.BindingSource(this.components);
             this.tt_hint = new System.Windows.Forms.ToolTip(this.components);
+            this.btnSettings = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.bsDiagrams)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.bsOrdinates)).BeginInit();
             this.SuspendLayout();
@@ -62,12 +65,24 @@ namespace Monitor
             // 
             this.tmr_refresh.Interval = 100;
             // 
+            // btnSettings
+            // 
+            this.btnSettings.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnSettings.Location = new System.Drawing.Point(697, 12);
+            this.btnSettings.Name = "btnSettings";
+            this.btnSettings.Size = new System.Drawing.Size(75, 23);
+            this.btnSettings.TabIndex = 0;
+            this.btnSettings.Text = "Settings";
+            this.btnSettings.UseVisualStyleBackColor = true;
+            this.btnSettings.Click += new System.EventHandler(this.btnSettings_Click);
+            // 
             // Monitor
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.Color.White;
             this.ClientSize = new System.Drawing.Size(784, 461);
+            this.Controls.Add(this.btnSettings);
             this.DoubleBuffered = true;
             this.Name = "Monitor";
             this.Text = "Monitor";
@@ -130,6 +145,14 @@ namespace Monitor
             base.OnMouseLeave(e);
             sHint = null;
             tt_hint.Hide(this);
+        }
+
+        private void btnSettings_Click(object sender, EventArgs e)
+        {
+            if (settings == null)
+                settings = new Settings(this);
+            settings.Show();
+            settings.Activate();
         }
 
         private void Monitor_FormClosing(object sender, FormClosingEventArgs e)

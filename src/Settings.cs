@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
@@ -22,6 +23,7 @@ namespace Monitor
 
         System.Windows.Forms.Button btnExport;
         System.Windows.Forms.SaveFileDialog sfd;
+        System.Windows.Forms.ProgressBar pbExport;
 
         Monitor main;//reference to main application
         #endregion
@@ -55,6 +57,7 @@ namespace Monitor
 
             this.btnExport = new System.Windows.Forms.Button();
             this.sfd = new System.Windows.Forms.SaveFileDialog();
+            this.pbExport = new System.Windows.Forms.ProgressBar();
             ((System.ComponentModel.ISupportInitialize)(this.dgwOrdinates)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.dgwDiagrams)).BeginInit();
             this.SuspendLayout();
@@ -119,17 +122,27 @@ namespace Monitor
             this.btnExport.TabIndex = 5;
             this.btnExport.Text = "Export";
             this.btnExport.UseVisualStyleBackColor = true;
+            this.btnExport.Click += new System.EventHandler(this.btnExport_Click);
             // 
             // sfd
             // 
             this.sfd.DefaultExt = "\"m\"";
             this.sfd.Filter = "m files|*.m|All files|*.*";
             // 
+            // pbExport
+            // 
+            this.pbExport.Location = new System.Drawing.Point(12, 330);
+            this.pbExport.Name = "pbExport";
+            this.pbExport.Size = new System.Drawing.Size(321, 23);
+            this.pbExport.TabIndex = 6;
+            this.pbExport.Visible = false;
+            // 
             // Settings
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(426, 365);
+            this.Controls.Add(this.pbExport);
             this.Controls.Add(this.btnExport);
             this.Controls.Add(this.btnSetComPort);
             this.Controls.Add(this.label1);
@@ -193,6 +206,24 @@ namespace Monitor
         {
             SelectComPort scp = new SelectComPort();
             scp.ShowDialog();//change options, or close with X
+        }
+
+        private void btnExport_Click(object sender, EventArgs e)
+        {
+            if (sfd.ShowDialog() == DialogResult.OK)
+                vExport(sfd.FileName);
+        }
+
+        /// <summary>
+        /// Writes a copy of each diagram's data on excel's own thread, which shows and hides the
+        /// bar and disables the button until it is done.
+        /// </summary>
+        public void vExport(string FileName)
+        {
+            var ld = new List<ModuleValue>[main.bsDiagrams.Count];
+            for (int i = 0; i < ld.Length; i++)
+                ld[i] = new List<ModuleValue>(((Diagram)main.bsDiagrams[i]).ListData);
+            new excel(ld, FileName, pbExport, btnExport);
         }
         #endregion
     }

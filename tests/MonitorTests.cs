@@ -108,5 +108,23 @@ namespace Monitor.Tests
             Wheel(form.cs.Xoffset + 100, -1);
             Assert.Equal(64, zero - form.ob.iGetYfromVal(1));
         }
+
+        [Fact]
+        public void Settings_exports_each_diagram_beside_the_other()
+        {
+            PumpUntil(() => CurrentSumIs(72) && Line("Max").ListData.Count == 2);
+            var settings = new Settings(form);
+            settings.Show();
+            string path = Path.GetTempFileName();
+            File.Delete(path);
+            settings.vExport(path);
+            Control button = settings.Controls["btnExport"], bar = settings.Controls["pbExport"];
+            PumpUntil(() => File.Exists(path) && button.Enabled && !bar.Visible);
+            string[] lines = File.ReadAllLines(path);
+            Assert.Equal(3, lines.Length);
+            Assert.Equal("Module\tIP\tVAL1\tVAL2\tVAL3\tSUM\tSTATUS\tModule\tIP\tVAL1\tVAL2\tVAL3\tSUM\tSTATUS", lines[0]);
+            Assert.Equal("2\t127.0.0.3\t15\t24\t33\t72\tOK\t2\t127.0.0.3\t15\t24\t33\t72\tOK", lines[2]);
+            settings.Dispose();
+        }
     }
 }
