@@ -69,11 +69,12 @@ namespace Monitor
         public void vSetValue(long TimeStamp,int Value)//добавляет новый элемент когда получено новое значение 
         {
             bool bGroupChanged = false;
-            // Seeds both bounds from the first sample while the group is not marked initialised;
-            // seeding raises no event.
+            // The first sample of the group seeds both bounds and marks it initialised; seeding
+            // raises no event.
             if ((data.Count == 0) && (!group.MinMaxInited))
             {//data начально пустая, min и max не определенены
                 group.Max = group.Min = Value;
+                group.MinMaxInited = true;
             }
             else
             {
