@@ -36,7 +36,9 @@ namespace Monitor {
                     InvalidateAll();
                     // The value range has changed, so label width is measured again; the zoom
                     // limits depend on it.
-                    vSetMaxValLength(Graphics.FromImage(new Bitmap(100,50)));
+                    using (Bitmap bmp = new Bitmap(100,50))
+                    using (Graphics g = Graphics.FromImage(bmp))
+                        vSetMaxValLength(g);
                 }
             }
         }
@@ -55,7 +57,7 @@ namespace Monitor {
         }
         private float MajorTickSpace {
             get { return major_tick_space; }
-            set { if(value != minor_tick_space) {
+            set { if(value != major_tick_space) {
 					minor_tick_space = value/5f;
                     major_tick_space = value;
                     if(ScaleChanged != null) {
@@ -95,7 +97,8 @@ namespace Monitor {
             ValPerDiv = ValuePerDiv;
             bMouseOver = bMoving = false;
             fGridIntensity = 1.2f;
-            vSetMaxValLength(MainForm.CreateGraphics());
+            using (Graphics g = MainForm.CreateGraphics())
+                vSetMaxValLength(g);
         }
         private void MainForm_MouseWheel(object sender, MouseEventArgs e) {
             if(bMouseOver) {
@@ -235,6 +238,7 @@ namespace Monitor {
                         i += (float)value.Value;
                     }
                 }
+                lp.Dispose();
             }
         }
         private void MainForm_Resize(object sender, EventArgs e)

@@ -216,13 +216,13 @@ namespace Monitor
                 	{
                     	// Requests are moved into Regs and DispatchVal only on this thread, so
                     	// neither collection needs locking. A DispatchKey already present makes
-                    	// Dictionary.Add throw, and the outer catch handles it.
+                    	// Dictionary.Add throw before Regs takes it, and the outer catch handles it.
                     	while (RequestPeriodic.Count > 0)
                     	{
                         	ModRegPeriodic a;
                         	RequestPeriodic.TryDequeue(out a);
-                        	Regs.Add(new RegWork(a.DK, a.RefreshInterval, a.Reg));
                         	DispatchVal.Add(a.DK,a.Result);
+                        	Regs.Add(new RegWork(a.DK, a.RefreshInterval, a.Reg));
                     	}
                     	long t_disp = timer.ElapsedMilliseconds;
                     	if (((Regs.Count > 0)))
@@ -257,9 +257,12 @@ namespace Monitor
 									string[] spha = dk.sList;
 									// Each module in sList is opened by telnet on port 23, one
 									// connection per module, and is disposed after its reads. Each
-									// stored value is the sum of parsed fields 6 and 7.
-									if(dk.bMaxVals == true) {
+									// stored value is the sum of parsed fields 6 and 7. An entry
+									// with bMaxVals false reads them too when no entry did earlier
+									// in the pass.
+									if(dk.bMaxVals == true || dk.bMaxVals == false && m_v == null) {
 								    	m_v = new ModuleValue[spha.Length];
+								    	u = 0;
 										for(int f = 0; f < spha.Length; f++)
                                     	{
 									    	bool bConn = modbus.ConnectSync(spha[f], 23); 
@@ -282,8 +285,7 @@ namespace Monitor
 	    										ress = null;
 	                                    	string s = modbus._STATUS;
 									    	modbus.Dispose();
-									    	// u numbers modules from 1 in ModuleValue and carries
-									    	// on across entries of the same pass.
+									    	// u numbers modules from 1 in ModuleValue.
 									    	m_v[u] = new ModuleValue(dk,u + 1, ress, s);
 									    	u++;
 									    	if((bool)CommPar[CommParameters.Closing]) {
@@ -293,10 +295,9 @@ namespace Monitor
 									}
 									else if (dk.bMaxVals == false) {
 								    	// This branch copies the values of the previous entry
-								    	// under the new key, so it needs an entry with bMaxVals
-								    	// set to have filled m_v earlier in the same pass. The
-								    	// arrays are copied too: the peak diagram raises its own
-								    	// in place.
+								    	// under the new key, which filled m_v earlier in the same
+								    	// pass. The arrays are copied too: the peak diagram raises
+								    	// its own in place.
 								    	ModuleValue[] m_v2 = new ModuleValue[m_v.Length];
 										for(var d = 0; d < m_v.Length;d++) 
 											m_v2[d] = new ModuleValue(dk,m_v[d].iMNum, m_v[d].value == null ? null : (int[])m_v[d].value.Clone(), m_v[d].status);
@@ -337,8 +338,8 @@ namespace Monitor
                         	}
                         	// Sleeps until the earliest register is due, less the time this pass
                         	// took. With a minimum TimeLeft of 200 and a 30 ms pass, it sleeps 170
-                        	// ms.
-                        	dTime = Regs.Min(r => r.TimeLeft) - ((int)(timer.ElapsedMilliseconds - t_disp));
+                        	// ms; with no register yet it waits 50 ms.
+                        	dTime = (Regs.Count > 0 ? Regs.Min(r => r.TimeLeft) : 50) - ((int)(timer.ElapsedMilliseconds - t_disp));
                         	if((bool)CommPar[CommParameters.Closing]) {
 								work_thread.Abort();
 							}

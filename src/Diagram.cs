@@ -245,11 +245,12 @@ namespace Monitor
                     }
                 }
 
-                // A repaint of the whole window is requested only when some point moved or a null
-                // state changed; otherwise the previous drawing stays valid.
+                // A repaint of the whole window is requested only when the number of points
+                // changed, some point moved or a null state changed; otherwise the previous drawing
+                // stays valid.
                 if (LstPnt.Count > 0 && _tmp.Count > 0)
                     for (int k = 1; k < LstPnt.Count; k++)
-                            if (LstPnt[k] != _tmp[k] || bData_Are_Null)
+                            if (LstPnt.Count != _tmp.Count || LstPnt[k] != _tmp[k] || bData_Are_Null)
                             {
                                 InvalidateAll();
                                 break;
@@ -276,9 +277,9 @@ namespace Monitor
 
             localMax = localMin = LstPnt[0].Y;
             _Data = LstData.ToArray();
-            // Runs to LstData.Count inclusive because LstPnt holds one baseline point more than
-            // LstData.
-            for (int i = 0; i < LstData.Count + 1; i++)
+            // Runs over LstPnt, which holds the baseline point and the last batch's points; a
+            // batch may hold fewer modules than LstData.
+            for (int i = 0; i < LstPnt.Count; i++)
             {
                 Point _p = LstPnt[i];
 
@@ -328,7 +329,7 @@ namespace Monitor
             if (LstData.Count > 0 && LstPnt.Count > 0)
             {
                 ModuleValue[] _v = LstData.ToArray();
-                for (int i = 0; i < LstData.Count + 1; i++)
+                for (int i = 0; i < LstPnt.Count; i++)
                 {
                     Point _p = LstPnt[i];
 
@@ -389,8 +390,8 @@ namespace Monitor
                     // line color.
                     if (_d.value == null)
                     {
-                        e.Graphics.DrawPie(new Pen(Color.Black), cur.X - 3, cur.Y - 3, 4, 4, 0, 360);
-                        e.Graphics.FillPie(new SolidBrush(Color.Black), cur.X - 3, cur.Y - 3, 4, 4, 0, 360);
+                        e.Graphics.DrawPie(Pens.Black, cur.X - 3, cur.Y - 3, 4, 4, 0, 360);
+                        e.Graphics.FillPie(Brushes.Black, cur.X - 3, cur.Y - 3, 4, 4, 0, 360);
                     }
                     else
                     {
@@ -412,6 +413,9 @@ namespace Monitor
             
             foreach (var v in LstData)
             {
+                // The last batch may have plotted fewer modules than LstData holds.
+                if (cnt == LstPnt.Count)
+                    break;
                 Point _TmpPt = LstPnt[cnt];
                 int m = 5;
 

@@ -206,6 +206,7 @@ namespace Monitor
         {
             SelectComPort scp = new SelectComPort();
             scp.ShowDialog();//change options, or close with X
+            scp.Dispose();
         }
 
         private void btnExport_Click(object sender, EventArgs e)

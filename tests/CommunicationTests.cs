@@ -58,5 +58,40 @@ namespace Monitor.Tests
                 silent.Stop();
             }
         }
+
+        [Fact]
+        public void Each_entry_due_in_a_pass_gets_readings_whatever_comes_first()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, Answers);
+            TcpListener answering = ModuleStandIn.Module.Start(IPAddress.Parse("127.0.0.5"), file);
+            var comm = new Communication();
+            try
+            {
+                string[] modules = { "127.0.0.5" };
+                List<byte[]> commands = new[] { "val1", "val2", "val3" }.Select(s => Encoding.ASCII.GetBytes(s)).ToList();
+                var queues = new[] { new ConcurrentQueue<ModuleValue[]>(), new ConcurrentQueue<ModuleValue[]>(), new ConcurrentQueue<ModuleValue[]>() };
+                comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = false;
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, false), commands, 500, queues[0]));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), commands, 500, queues[1]));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), commands, 500, queues[2]));
+                comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = true;
+
+                for (int i = 0; i < 100 && queues.Any(q => q.Count == 0); i++)
+                    Thread.Sleep(50);
+                foreach (var q in queues)
+                {
+                    ModuleValue[] v;
+                    Assert.True(q.TryDequeue(out v));
+                    Assert.Equal(1, v.Single().iMNum);
+                    Assert.Equal(72, v[0].iSum);
+                }
+            }
+            finally
+            {
+                comm.CommPar[Communication.CommParameters.Closing] = true;
+                answering.Stop();
+            }
+        }
     }
 }

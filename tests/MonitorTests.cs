@@ -86,6 +86,29 @@ namespace Monitor.Tests
             Assert.True((bool)form.comm.CommPar[Communication.CommParameters.Closing]);
         }
 
+        [Fact]
+        public void A_batch_with_fewer_or_more_modules_than_the_last_is_drawn_and_hinted()
+        {
+            PumpUntil(() => CurrentSumIs(72));
+            form.comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = false;
+            Thread.Sleep(500);
+            Diagram current = Line("Current");
+            MethodInfo tick = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance);
+            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            var one = new ModuleValue(current.mrp.DK, 1, new[] { 15, 24, 33 }, "OK");
+            current.mrp.Result.Enqueue(new[] { one });
+            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            // Moving off module 1 and zooming the ordinate walk all modules that the line holds.
+            Wheel(form.cs.Xoffset + 1, 1);
+            Assert.False(current.bMouseOver);
+
+            int repaints = 0;
+            form.Invalidated += (s, e) => repaints++;
+            current.mrp.Result.Enqueue(new[] { one, new ModuleValue(current.mrp.DK, 2, new[] { 1, 2, 3 }, "OK") });
+            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            Assert.Equal(1, repaints);
+        }
+
         void Wheel(int x, int notches)
         {
             Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, x, 100, 0));
