@@ -13,6 +13,7 @@ namespace Monitor.Tests
     public class CommunicationTests
     {
         public const string Answers = "val1\tval1 = 0 0 0 0 10 5\nval2\tval2 = 0 0 0 0 20 4\nval3\tval3 = 0 0 0 0 30 3\n";
+        static readonly List<byte[]> Commands = new[] { "val1", "val2", "val3" }.Select(s => Encoding.ASCII.GetBytes(s)).ToList();
 
         [Fact]
         public void Polling_thread_reads_answering_stopped_and_silent_modules()
@@ -26,12 +27,11 @@ namespace Monitor.Tests
             try
             {
                 string[] modules = { "127.0.0.5", "127.0.0.6", "127.0.0.7" };
-                List<byte[]> commands = new[] { "val1", "val2", "val3" }.Select(s => Encoding.ASCII.GetBytes(s)).ToList();
                 var max = new ConcurrentQueue<ModuleValue[]>();
                 var current = new ConcurrentQueue<ModuleValue[]>();
                 comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = false;
-                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), commands, 500, max));
-                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, false), commands, 500, current));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), Commands, 500, max));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, false), Commands, 500, current));
                 comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = true;
 
                 ModuleValue[] m, c;
@@ -69,12 +69,11 @@ namespace Monitor.Tests
             try
             {
                 string[] modules = { "127.0.0.5" };
-                List<byte[]> commands = new[] { "val1", "val2", "val3" }.Select(s => Encoding.ASCII.GetBytes(s)).ToList();
                 var queues = new[] { new ConcurrentQueue<ModuleValue[]>(), new ConcurrentQueue<ModuleValue[]>(), new ConcurrentQueue<ModuleValue[]>() };
                 comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = false;
-                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, false), commands, 500, queues[0]));
-                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), commands, 500, queues[1]));
-                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), commands, 500, queues[2]));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, false), Commands, 500, queues[0]));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), Commands, 500, queues[1]));
+                comm.RequestPeriodic.Enqueue(new ModRegPeriodic(new DispatchKey(modules, true), Commands, 500, queues[2]));
                 comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = true;
 
                 for (int i = 0; i < 100 && queues.Any(q => q.Count == 0); i++)

@@ -93,11 +93,12 @@ namespace Monitor.Tests
             form.comm.CommPar[Communication.CommParameters.ReqestCyclicReads] = false;
             Thread.Sleep(500);
             Diagram current = Line("Current");
-            MethodInfo tick = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance);
-            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            MethodInfo onTick = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance);
+            Action tick = () => onTick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            tick();
             var one = new ModuleValue(current.mrp.DK, 1, new[] { 15, 24, 33 }, "OK");
             current.mrp.Result.Enqueue(new[] { one });
-            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            tick();
             // Moving off module 1 and zooming the ordinate walk all modules that the line holds.
             Wheel(form.cs.Xoffset + 1, 1);
             Assert.False(current.bMouseOver);
@@ -105,7 +106,7 @@ namespace Monitor.Tests
             int repaints = 0;
             form.Invalidated += (s, e) => repaints++;
             current.mrp.Result.Enqueue(new[] { one, new ModuleValue(current.mrp.DK, 2, new[] { 1, 2, 3 }, "OK") });
-            tick.Invoke(form.tmr_refresh, new object[] { EventArgs.Empty });
+            tick();
             Assert.Equal(1, repaints);
         }
 
