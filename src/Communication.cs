@@ -67,7 +67,6 @@ namespace Monitor
         {
 			if(!(bool)CommPar[CommParameters.Connected])
 				return false;
-			ConcurrentQueue<bool> CQueueB = new ConcurrentQueue<bool>();
             ModWrite Req = new ModWrite(modul, Reg, Val);
 			WriteRequest.Enqueue(Req);
 			ModWrite Resp;
@@ -102,9 +101,7 @@ namespace Monitor
 			for (i = 0; i < NumRegs; i++) {
 				RegVals[i] = Val[Reg + i];
 			}
-			ConcurrentQueue<bool> CQueueB = new ConcurrentQueue<bool>();
 			ModWrite Req = new ModWrite(modul, Reg, RegVals);
-			ConcurrentDictionary<int, int> dict = new ConcurrentDictionary<int, int>();
 			WriteRequest.Enqueue(Req);
 			ModWrite Resp;
 			bool bCheck = true;
@@ -131,7 +128,6 @@ namespace Monitor
 		{
 			if(!(bool)CommPar[CommParameters.Connected])
 				return null;
-			ConcurrentQueue<int[]> ResultQueue = new ConcurrentQueue<int[]>();
 			ModRead Req = new ModRead(modul, Reg, NumRegs);
 			ReadRequest.Enqueue(Req);
 			ModRead Resp;
@@ -225,7 +221,7 @@ namespace Monitor
                         	Regs.Add(new RegWork(a.DK, a.RefreshInterval, a.Reg));
                     	}
                     	long t_disp = timer.ElapsedMilliseconds;
-                    	if (((Regs.Count > 0)))
+                    	if (Regs.Count > 0)
                     	{
                     
                         	t_disp = timer.ElapsedMilliseconds;
@@ -254,18 +250,18 @@ namespace Monitor
 								{
 									List<byte[]> l = (List<byte[]>)x[0];
 									DispatchKey dk = (DispatchKey)x[1];
-									string[] spha = dk.sList;
+									string[] addresses = dk.sList;
 									// Each module in sList is opened by telnet on port 23, one
 									// connection per module, and is disposed after its reads. Each
 									// stored value is the sum of parsed fields 6 and 7. An entry
 									// with bMaxVals false reads them too when no entry did earlier
 									// in the pass.
 									if(dk.bMaxVals == true || dk.bMaxVals == false && m_v == null) {
-								    	m_v = new ModuleValue[spha.Length];
+								    	m_v = new ModuleValue[addresses.Length];
 								    	u = 0;
-										for(int f = 0; f < spha.Length; f++)
+										for(int f = 0; f < addresses.Length; f++)
                                     	{
-									    	bool bConn = modbus.ConnectSync(spha[f], 23); 
+									    	bool bConn = modbus.ConnectSync(addresses[f], 23); 
 	    									int st = 0;
 	                                    	if (bConn)
 	    									{
@@ -304,11 +300,11 @@ namespace Monitor
 										m_v = m_v2;
 									}
 									else {
-										m_v = new ModuleValue[spha.Length];
-										for (int f = 0; f < spha.Length; f++)
+										m_v = new ModuleValue[addresses.Length];
+										for (int f = 0; f < addresses.Length; f++)
                                     	{
 											if(!modTCP_Connected) {
-												modTCP_Connected=mod_tcp.ConnectSync(spha[f], 502);
+												modTCP_Connected=mod_tcp.ConnectSync(addresses[f], 502);
 											}
 	    									if (modTCP_Connected)
 	    									{
