@@ -67,17 +67,17 @@ namespace Monitor
         /// </summary>
         public float fNearestAbove(float v)//gives nearest not smallerf from 1-2-5 seqence
         {
-            int sww = (int)Math.Floor(Math.Log10(v));//power of ten
-            float a = (float)Math.Pow(10, sww);//ceil for v
-            int sw = ((int)(v / a));//must be 1..5..9+
-            if (sw == 0) return (float)(a);//ceil is 1 * 10^sww
+            int exponent = (int)Math.Floor(Math.Log10(v));//power of ten
+            float decade = (float)Math.Pow(10, exponent);//ceil for v
+            int leadingDigit = (int)(v / decade);//must be 1..5..9+
+            if (leadingDigit == 0) return decade;//ceil is 1 * 10^exponent
             else
-                if (sw < 2) return (float)(2 * a);// ceil  2*10^sww
+                if (leadingDigit < 2) return 2 * decade;// ceil  2*10^exponent
                 else
-                    if (sw < 5) { return (float)(5 * a); } //ceil 5* 10^sww
+                    if (leadingDigit < 5) { return 5 * decade; } //ceil 5* 10^exponent
                     else
                     {
-                        return (float)(10 * a);// ceil 10*10^sww
+                        return 10 * decade;// ceil 10*10^exponent
                     }
         }
         #endregion
