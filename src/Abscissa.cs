@@ -23,7 +23,7 @@ namespace Monitor {
         /// major spacing 100, it is 60.
         /// </summary>
         int MaxValue { get { return (int)(ValPerDiv * (coor.width - coor.Xoffset )  /major_tick_space); } }
-        int MinValue { get {return (int) ( -(float)ValPerDiv * (float)coor.Xoffset /major_tick_space); } }
+        int MinValue { get {return (int) ( -ValPerDiv * coor.Xoffset /major_tick_space); } }
         private bool bMoving;
         private Action InvalidateAll;
         public event Action<object, EventArgs> ScaleChanged;
@@ -42,7 +42,7 @@ namespace Monitor {
                 }
             }
         }
-        private float MinorTiskSpace {
+        private float MinorTickSpace {
             get { return minor_tick_space; }
             set { if(value != minor_tick_space) {
                     minor_tick_space = value;
@@ -68,14 +68,14 @@ namespace Monitor {
             }
         }
         /// <summary>
-        /// Inverse of vGetXFromTime. With Xoffset 50, val_per_div 10 and major spacing 100, X = 250
+        /// Inverse of iGetXFromTime. With Xoffset 50, val_per_div 10 and major spacing 100, X = 250
         /// gives 20.
         /// </summary>
-        public int vGetTimeFromX(int X) {
+        public int iGetTimeFromX(int X) {
             return (int)((X - coor.Xoffset) * val_per_div / major_tick_space);
 		}
 
-		public int vGetXFromTime(long Time)
+		public int iGetXFromTime(long Time)
         {
 			return (int)(Time * major_tick_space / val_per_div) + coor.Xoffset;
 		}
@@ -105,7 +105,7 @@ namespace Monitor {
                 // Wheel movement in notches. Each notch scales the minor spacing by (1 ±
                 // zoom_step), so two notches up give (1 + step)^2.
                 float change = e.Delta / SystemInformation.MouseWheelScrollDelta;
-                float new_space = (float)(MinorTiskSpace *  Math.Pow(1 + Math.Sign(change) * coor.zoom_step, Math.Abs(change)));
+                float new_space = (float)(MinorTickSpace *  Math.Pow(1 + Math.Sign(change) * coor.zoom_step, Math.Abs(change)));
                 if(new_space == 0) {
                     System.Diagnostics.Trace.WriteLine("absc1: new_space=0, chg=" + change.ToString());
                         return;
@@ -130,8 +130,8 @@ namespace Monitor {
                     // value unit stays the same.
                     float newValPerDiv = coor.fNearestAbove(min_space / new_space * ValPerDiv);
                     float old = val_per_div;
-                    ValPerDiv = (float)newValPerDiv;
-                    MinorTiskSpace = (float)new_space * (float)newValPerDiv / (float)old;
+                    ValPerDiv = newValPerDiv;
+                    MinorTickSpace = new_space * newValPerDiv / old;
                 } else if(new_space > max_space) {
                     // At one unit per division, zooming in is limited to three times the largest
                     // minor spacing.
@@ -139,11 +139,11 @@ namespace Monitor {
                         return;
                     float newValPerDiv = coor.fNearestAbove(max_space / new_space * ValPerDiv);
                     float old = val_per_div;
-                        ValPerDiv = (float)newValPerDiv;
-                    MinorTiskSpace = (float)new_space * (float)newValPerDiv / (float)old;
+                        ValPerDiv = newValPerDiv;
+                    MinorTickSpace = new_space * newValPerDiv / old;
                 } else
-                    MinorTiskSpace = (float)new_space;
-                System.Diagnostics.Trace.WriteLine("new_tick_space=" + new_space.ToString() + " ValPerDiv=" + ValPerDiv.ToString() + " MinorTiskSpace=" + MinorTiskSpace);
+                    MinorTickSpace = new_space;
+                System.Diagnostics.Trace.WriteLine("new_tick_space=" + new_space.ToString() + " ValPerDiv=" + ValPerDiv.ToString() + " MinorTickSpace=" + MinorTickSpace);
                 InvalidateAll();
             }
         }
@@ -166,7 +166,7 @@ namespace Monitor {
             if(r.Width > 0 && r.Bottom > coor.y_offset)
 				e.Graphics.DrawLine(p, r.X, coor.y_offset, r.Right, coor.y_offset);
 			var FooterText = e.Graphics.MeasureString("Number Modules", font);
-            e.Graphics.DrawString("Number Modules", font, p.Brush, new PointF( (float)coor.width - FooterText.Width - 15, (float)(coor.y_offset - 15)));
+            e.Graphics.DrawString("Number Modules", font, p.Brush, new PointF(coor.width - FooterText.Width - 15, coor.y_offset - 15));
 		}
 
         private void MainForm_MouseMove(object sender, MouseEventArgs e)
@@ -174,7 +174,7 @@ namespace Monitor {
             
             // The pointer counts as over the axis within minor_tick_size pixels of the line; wheel
             // zoom and dragging both depend on this flag.
-            bMouseOver =  ((Math.Abs(e.Y - coor.y_offset) < coor.minor_tick_size) ? true : false);
+            bMouseOver =  Math.Abs(e.Y - coor.y_offset) < coor.minor_tick_size;
             if(bMoving) {
                 // While dragging, the axis stays strictly inside the form height.
                 if((e.Y > 0) && (e.Y < coor.height) && (coor.y_offset != e.Y)) {
@@ -215,11 +215,8 @@ namespace Monitor {
                 var i = 0f;
                 var brush = p.Brush;
                 var lp = new Pen(ControlPaint.Light(p.Color, fGridIntensity));
-                if(value.HasValue) {
-                    i = -(float)value;
-                }
 				if(value.HasValue) {
-					i = (float)value.Value;
+					i = value.Value;
 				}
 				// Ticks start one division right of the origin and go half a label width past the
 				// right edge, so a label that is only partly visible is still drawn.
@@ -232,10 +229,9 @@ namespace Monitor {
                         if((int)i == i)
                             g.DrawLine(lp, f, 0f, f, coor.height);
                         var s = ((int)i).ToString();
-                        var sizeTest = g.MeasureString(s, font);
                         if((int)i == i)
                             g.DrawString(s, font, brush, f, y + size);
-                        i += (float)value.Value;
+                        i += value.Value;
                     }
                 }
                 lp.Dispose();

@@ -208,17 +208,17 @@ namespace Monitor
                         }
                     }
 
-                    a.vGetXFromTime(i + 1); // Расчет ширины столбца (на интервал 1 секунда)
+                    a.iGetXFromTime(i + 1); // Расчет ширины столбца (на интервал 1 секунда)
 
                     int iMesToTick = o.iGetYfromVal(mv[i].iSum);
 
                     // X comes from the position in the batch (i + 1), Y from the summed value.
-                    Point _cur = new Point(a.vGetXFromTime(i + 1), o.iGetYfromVal(mv[i].iSum));
+                    Point _cur = new Point(a.iGetXFromTime(i + 1), o.iGetYfromVal(mv[i].iSum));
                     if (!_tmp.Contains(_cur))
                     {
                         // The baseline point is added once, ahead of the first data point, so
                         // index 0 always holds it.
-                        Point _st = new Point(a.vGetXFromTime(0), o.iGetYfromVal(0));
+                        Point _st = new Point(a.iGetXFromTime(0), o.iGetYfromVal(0));
 
                         if( !_tmp.Contains( _st ) )
                             _tmp.Add(_st);
@@ -335,7 +335,7 @@ namespace Monitor
 
                     // Point 0 keeps its X; the others are placed by the module number iMNum.
                     if (i > 0)
-                        _p.X = a.vGetXFromTime(_v[i - 1].iMNum);
+                        _p.X = a.iGetXFromTime(_v[i - 1].iMNum);
 
                     LstPnt[i] = _p;
                 }

@@ -76,7 +76,7 @@ namespace Monitor.Tests
             Assert.Equal(65, Line("Max").ListData[0].value[0]);
 
             // The hint over module 1 of the Current line shows the latest reading.
-            Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, form.ab.vGetXFromTime(1), form.ob.iGetYfromVal(63), 0));
+            Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, form.ab.iGetXFromTime(1), form.ob.iGetYfromVal(63), 0));
             Diagram current = Line("Current");
             Assert.True(current.bMouseOver);
             Assert.False(Line("Max").bMouseOver);
