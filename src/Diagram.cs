@@ -43,9 +43,9 @@ namespace Monitor
         public ModRegPeriodic mrp;
 
         // Опрашиваемые значения для отображения в ToolTip.Text
-        public enum curMOuseValues { VAL1, VAL2, VAL3, SUM, TIME, IP, STATUS };
+        public enum curMouseValues { VAL1, VAL2, VAL3, SUM, TIME, IP, STATUS };
         /// <summary>
-        /// Indexed by curMOuseValues, so the enum order fixes the slot of each hint value.
+        /// Indexed by curMouseValues, so the enum order fixes the slot of each hint value.
         /// </summary>
         public object[] curValues = new object[7];
 
@@ -58,7 +58,6 @@ namespace Monitor
         {
             bMAX = dk.bMaxVals;
             ClientRect = MainForm.ClientRectangle;
-            ClientRect.Width = ClientRect.Width;
             // The redraw bound starts 35 px left of the coordinate system offset.
             ClientRect.X=cs.Xoffset - 35;
 
@@ -128,12 +127,12 @@ namespace Monitor
                 return;
                 
             Point _last = new Point();
-            int localMAx = 0;
+            int localMax = 0;
             int localMin = 0;
             if (LstPnt.Count > 0)
             {
                 _last = LstPnt[LstPnt.Count - 1];
-                localMAx = localMin = _last.Y;
+                localMax = localMin = _last.Y;
             }
 
             Boolean bData_Are_Null = false;
@@ -208,10 +207,6 @@ namespace Monitor
                         }
                     }
 
-                    a.iGetXFromTime(i + 1); // Расчет ширины столбца (на интервал 1 секунда)
-
-                    int iMesToTick = o.iGetYfromVal(mv[i].iSum);
-
                     // X comes from the position in the batch (i + 1), Y from the summed value.
                     Point _cur = new Point(a.iGetXFromTime(i + 1), o.iGetYfromVal(mv[i].iSum));
                     if (!_tmp.Contains(_cur))
@@ -227,7 +222,7 @@ namespace Monitor
 
                     if (_tmp.Count == 1)
                     {
-                        localMin = MinY = localMAx = MaxY = _cur.Y;
+                        localMin = MinY = localMax = MaxY = _cur.Y;
                         _last = _cur;
                     }
 
@@ -240,8 +235,8 @@ namespace Monitor
 
                         if (localMin > _cur.Y)
                             localMin = _cur.Y;
-                        if (localMAx < _cur.Y)
-                            localMAx = _cur.Y;
+                        if (localMax < _cur.Y)
+                            localMax = _cur.Y;
                     }
                 }
 
@@ -306,10 +301,7 @@ namespace Monitor
             Rectangle rect = new Rectangle(LstPnt[0].X, topY, LstPnt[LstPnt.Count - 1].X - LstPnt[0].X, Math.Max(prevMax, localMax) - topY);
 
             if( ClientRect.X+ClientRect.Width > rect.X + rect.Width)
-            Invalidate( new Rectangle( LstPnt[0].X,
-                                      topY,
-                                      LstPnt[LstPnt.Count - 1].X - LstPnt[0].X, 
-                                      Math.Max(prevMax, localMax) - topY )  );
+            Invalidate(rect);
         }
 
         private void vInvalidateThisGraphic()
@@ -320,7 +312,7 @@ namespace Monitor
                 // Grown by 1 px on every side so the line edges and dots are included.
                 _r = new Rectangle(LstPnt[0].X - 1, MinY - 1, LstPnt[LstPnt.Count - 1].X - LstPnt[0].X + 2, MaxY - MinY + 2);
                 if( ClientRect.X+ClientRect.Width > _r.X + _r.Width)
-                        Invalidate(new Rectangle(LstPnt[0].X - 1, MinY - 1, LstPnt[LstPnt.Count - 1].X - LstPnt[0].X + 2, MaxY - MinY + 2));
+                        Invalidate(_r);
             }
         }
 
@@ -423,25 +415,25 @@ namespace Monitor
                 // within 4 px of the point on both axes.
                 if ((e.X - m < _TmpPt.X && e.X + m > _TmpPt.X && e.Y - m < _TmpPt.Y && e.Y + m > _TmpPt.Y))
                 {
-                    curValues[(int)curMOuseValues.TIME] = v.iMNum;
-                    curValues[(int)curMOuseValues.SUM] = v.iSum;
-                    curValues[(int)curMOuseValues.STATUS] = v.status;
+                    curValues[(int)curMouseValues.TIME] = v.iMNum;
+                    curValues[(int)curMouseValues.SUM] = v.iSum;
+                    curValues[(int)curMouseValues.STATUS] = v.status;
 
                     if (v.value != null)
                     {
                         // Three values are read here, so a non-null value array is expected to
                         // hold at least three entries.
-                        curValues[(int)curMOuseValues.VAL1] = v.value[0];
-                        curValues[(int)curMOuseValues.VAL2] = v.value[1];
-                        curValues[(int)curMOuseValues.VAL3] = v.value[2];
+                        curValues[(int)curMouseValues.VAL1] = v.value[0];
+                        curValues[(int)curMouseValues.VAL2] = v.value[1];
+                        curValues[(int)curMouseValues.VAL3] = v.value[2];
                     }
                     else
                     {
-                        curValues[(int)curMOuseValues.VAL1] = curValues[(int)curMOuseValues.VAL2] = curValues[(int)curMOuseValues.VAL3] = null;
+                        curValues[(int)curMouseValues.VAL1] = curValues[(int)curMouseValues.VAL2] = curValues[(int)curMouseValues.VAL3] = null;
                     }
 
                     // iMNum is used as a 1-based index into the address list.
-                    curValues[(int)curMOuseValues.IP] = v.DK.sList[v.iMNum - 1];
+                    curValues[(int)curMouseValues.IP] = v.DK.sList[v.iMNum - 1];
                     bMouseOver = true;
                     return;
                 }

@@ -126,9 +126,9 @@ namespace Monitor
                 {
                     object[] v = d.curValues;
                     hint.AppendFormat("{0}: module {1}, {2}\nVAL1 {3}\nVAL2 {4}\nVAL3 {5}\nSUM {6}\nSTATUS {7}\n", d.Name,
-                        v[(int)Diagram.curMOuseValues.TIME], v[(int)Diagram.curMOuseValues.IP],
-                        v[(int)Diagram.curMOuseValues.VAL1], v[(int)Diagram.curMOuseValues.VAL2], v[(int)Diagram.curMOuseValues.VAL3],
-                        v[(int)Diagram.curMOuseValues.SUM], v[(int)Diagram.curMOuseValues.STATUS]);
+                        v[(int)Diagram.curMouseValues.TIME], v[(int)Diagram.curMouseValues.IP],
+                        v[(int)Diagram.curMouseValues.VAL1], v[(int)Diagram.curMouseValues.VAL2], v[(int)Diagram.curMouseValues.VAL3],
+                        v[(int)Diagram.curMouseValues.SUM], v[(int)Diagram.curMouseValues.STATUS]);
                 }
             string s = hint.Length > 0 ? hint.ToString().TrimEnd() : null;
             if (s == sHint)
