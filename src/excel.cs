@@ -97,7 +97,7 @@ namespace Monitor
         {
             for (int c = 0; c < Values.Length; c++)
             {
-                workSheet_range = excelWorksheet.get_Range(chEXL(iCol + c, iRow), chEXL(iCol + c, iRow));
+                workSheet_range = excelWorksheet.get_Range(sCellName(iCol + c, iRow), sCellName(iCol + c, iRow));
                 workSheet_range.Value2 = Values[c];
             }
         }
@@ -120,11 +120,11 @@ namespace Monitor
                 {
                     if (iValue == 101)
                     {
-                        ((ProgressBar)Obj).Visible = false;
-                        ((ProgressBar)Obj).Invalidate();
+                        pb.Visible = false;
+                        pb.Invalidate();
                     }
-                    if (iValue == 102) ((ProgressBar)Obj).Visible = true;
-                    if ((iValue != 101) && (iValue != 102) ) ((ProgressBar)Obj).Value = iValue;
+                    if (iValue == 102) pb.Visible = true;
+                    if ((iValue != 101) && (iValue != 102) ) pb.Value = iValue;
                 }
             }
             if (Obj == btn)
@@ -136,8 +136,8 @@ namespace Monitor
                 }
                 else
                 {
-                    if (iValue == 101) ((Button)Obj).Enabled = false;
-                    if (iValue == 102) ((Button)Obj).Enabled = true;
+                    if (iValue == 101) btn.Enabled = false;
+                    if (iValue == 102) btn.Enabled = true;
                 }
             }
         }
@@ -146,43 +146,43 @@ namespace Monitor
         /// "AB5", (26,0) gives "AA". Covers indexes 0..701 (A..ZZ); above that the first letter
         /// runs past 'Z'.
         /// </summary>
-        private string chEXL(int iCh1, int i1)
+        private string sCellName(int iColumn, int iRow)
         {//function for header of file
-            //i1 - row number
+            //iRow - row number
             //0 чтобы написать просто буквы
             string result = "";
             char ch = 'A';
-            char chchar;
-            char chchar1;
-            int i = iCh1;
+            char chLast;
+            char chFirst;
+            int i = iColumn;
             int count = -1;
 
-            while (iCh1 > 25)
+            while (iColumn > 25)
             {
-                iCh1 = iCh1 - 26;
+                iColumn = iColumn - 26;
                 count++;
             }
 
-            chchar = (char)((byte)ch + iCh1);
-            chchar1 = (char)((byte)ch + count);
+            chLast = (char)(ch + iColumn);
+            chFirst = (char)(ch + count);
 
             if (i < 26)
             {
-                result = string.Format("{0}{1}", chchar, i1);
+                result = string.Format("{0}{1}", chLast, iRow);
             }
             else
             {
-                result = string.Format("{0}{1}{2}", chchar1, chchar, i1);
+                result = string.Format("{0}{1}{2}", chFirst, chLast, iRow);
             }
-            if (i1  == 0)
+            if (iRow  == 0)
             {
                 if (i < 26)
                 {
-                    result = string.Format("{0}", chchar);
+                    result = string.Format("{0}", chLast);
                 }
                 else
                 {
-                    result = string.Format("{0}{1}", chchar1, chchar);
+                    result = string.Format("{0}{1}", chFirst, chLast);
                 }
             }
             return result;
