@@ -87,8 +87,7 @@ namespace Monitor
                 if (bGroupChanged)
                     group.OnMinMaxChangedEvent();
             }
-            ModGraphItem tGraphItem = new ModGraphItem(TimeStamp, Value, new Point(0, 0));
-            data.Add(tGraphItem);
+            data.Add(new ModGraphItem(TimeStamp, Value, new Point(0, 0)));
         }
         /// <summary>
         /// Exact timestamp returns the stored value. Before the first sample it returns the first
