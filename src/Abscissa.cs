@@ -122,7 +122,7 @@ namespace Monitor {
                 if(new_space < min_space) {
                     // Stops zooming out once the visible span passes 1e9, which keeps the values
                     // handed out within int range.
-                    if(coor.width / major_tick_space * val_per_div > 1e+9f) {
+                    if(coor.width / major_tick_space * val_per_div > CoordSys.maxX) {
                         return;
                     }
                     // When ticks get too dense, the value per division moves up to the next step

@@ -170,7 +170,7 @@ namespace Monitor
         private void PeriodicReadThd(object o) {
 			Stopwatch timer = new Stopwatch();
 			modbus mod_tcp = new modbus();
-			modbus modbus = new modbus();
+			modbus telnet = new modbus();
             bool modTCP_Connected = false;
 			while (true)
             {
@@ -261,14 +261,14 @@ namespace Monitor
 								    	u = 0;
 										for(int f = 0; f < addresses.Length; f++)
                                     	{
-									    	bool bConn = modbus.ConnectSync(addresses[f], 23); 
+									    	bool bConn = telnet.ConnectSync(addresses[f], 23); 
 	    									int st = 0;
 	                                    	if (bConn)
 	    									{
 	    										ress = new int[l.Count];
 	    										foreach (var tr in l)
 	    										{
-	    											res_obj = modbus.Telnet(tr);
+	    											res_obj = telnet.Telnet(tr);
 	    											if (res_obj == null)
 	    											{
 	    												ress = null;
@@ -279,8 +279,8 @@ namespace Monitor
 	    									}
 	    									else
 	    										ress = null;
-	                                    	string s = modbus._STATUS;
-									    	modbus.Dispose();
+	                                    	string s = telnet._STATUS;
+									    	telnet.Dispose();
 									    	// u numbers modules from 1 in ModuleValue.
 									    	m_v[u] = new ModuleValue(dk,u + 1, ress, s);
 									    	u++;
